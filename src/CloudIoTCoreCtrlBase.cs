@@ -1,5 +1,12 @@
 using System;
+using System.IO;
 using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 namespace CaoProvGoogleCloudIoTCore
 {
@@ -46,6 +53,74 @@ namespace CaoProvGoogleCloudIoTCore
 
         public virtual void Disconnect()
         {
+        }
+
+        /// <summary>
+        /// JWT作成: signs {iat, exp = iat + jwtExpire minutes, aud = projectId} with the private key in
+        /// the PEM file, RS256 (RSASSA-PKCS1-v1_5, SHA-256) or ES256 (ECDSA P-256, SHA-256, r||s).
+        /// </summary>
+        public string CreateJwt(string projectId, string privateKeyFile, string encryptionAlgorithm)
+        {
+            string algorithm = GetEncryptionAlgorithm(encryptionAlgorithm);
+            AsymmetricKeyParameter privateKey;
+            try
+            {
+                PrivateKeyContent = File.ReadAllText(privateKeyFile);
+            }
+            catch (Exception)
+            {
+                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.FailedToCreateJWT);
+            }
+            try
+            {
+                object pem = new PemReader(new StringReader(PrivateKeyContent)).ReadObject();
+                privateKey = pem is AsymmetricCipherKeyPair ? ((AsymmetricCipherKeyPair)pem).Private : (AsymmetricKeyParameter)pem;
+            }
+            catch (Exception)
+            {
+                privateKey = null;
+            }
+            bool rsa = algorithm == CloudIoTCoreDefine.JWT_ENCRYPTION_RS256;
+            if (rsa ? !(privateKey is RsaPrivateCrtKeyParameters) : !(privateKey is ECPrivateKeyParameters))
+            {
+                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.PrivateKeyFileIllegal);
+            }
+
+            try
+            {
+                long iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long exp = iat + long.Parse(_connectParam.jwtExpire) * CloudIoTCoreDefine.SEC_TO_MIN;
+                string header = Base64Url(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { alg = algorithm, typ = "JWT" })));
+                string claims = Base64Url(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { iat = iat, exp = exp, aud = projectId })));
+                byte[] signingInput = Encoding.ASCII.GetBytes(header + "." + claims);
+                byte[] signature;
+                if (rsa)
+                {
+                    _rsaParams = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)privateKey);
+                    using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider())
+                    {
+                        rsaProvider.ImportParameters(_rsaParams);
+                        signature = rsaProvider.SignData(signingInput, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    }
+                }
+                else
+                {
+                    ISigner signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+                    signer.Init(true, privateKey);
+                    signer.BlockUpdate(signingInput, 0, signingInput.Length);
+                    signature = signer.GenerateSignature();
+                }
+                return header + "." + claims + "." + Base64Url(signature);
+            }
+            catch (Exception)
+            {
+                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.FailedToCreateJWT);
+            }
+        }
+
+        private static string Base64Url(byte[] data)
+        {
+            return Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         /// <summary> 

@@ -292,6 +292,11 @@ namespace CaoProvGoogleCloudIoTCore
         /// </summary>
         public readonly static string MQTT_QOS_LEVEL_CODE_1 = "1";
         /// <summary>
+        /// QOSレベル0, 1（送信時の値）
+        /// </summary>
+        public readonly static byte MQTT_QOS_LEVEL_0 = 0;
+        public readonly static byte MQTT_QOS_LEVEL_1 = 1;
+        /// <summary>
         /// EVENT用のTOPIC名
         /// </summary>
         public readonly static string MQTT_TOPIC_EVENT = "events";
@@ -311,5 +316,14 @@ namespace CaoProvGoogleCloudIoTCore
         /// cURL not initialized
         /// </summary>
         public readonly static string CURL_NOT_INITIALIZED = "cURL not initialized";
+
+        /// <summary>
+        /// Error codes the transports raise, taken from ErrorManager.ErrorCode.
+        /// </summary>
+        public readonly static int NET_APPLICATION_ERROR = ErrorManager.ErrorCode.HttpConnectionFailed;
+        public readonly static int EXCEPTION_INCOMPLETED = ErrorManager.ErrorCode.ConnectionFailure;
+        public readonly static int EXCEPTION_RECIEVE_NOT_ALLOWED = ErrorManager.ErrorCode.RecieveMessageFailed;
+        public readonly static int EXCEPTION_FAIL_SEND_MESSAGE = ErrorManager.ErrorCode.MqttClientDisconnect;
+        public readonly static int EXCEPTION_FAIL = ErrorManager.ErrorCode.PublishMessageFailed;
     }
 }

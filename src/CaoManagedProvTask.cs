@@ -1,0 +1,11 @@
+using ORiN2.ManagedCaoProvBase;
+
+namespace CaoProvGoogleCloudIoTCore
+{
+    /// <summary>
+    /// This provider has no task objects; the class exists for the parent type checks in CaoManagedProvVariable.
+    /// </summary>
+    public class CaoManagedProvTask : CaoManagedProvBase
+    {
+    }
+}
