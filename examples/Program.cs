@@ -12,6 +12,11 @@ namespace Example
     {
         internal static int Main(string[] args)
         {
+            if (args.Length < 4)
+            {
+                Console.WriteLine("Usage: Example \"<controller options>\" <variable name> \"<variable options>\" <seconds to wait> [value...]");
+                return 2;
+            }
             CaoManagedProvController controller = new CaoManagedProvController();
             controller.OnMessage += (number, time, source, value) =>
                 Console.WriteLine("message " + number + " " + time.ToString("s") + " [" + source + "] " + value);
