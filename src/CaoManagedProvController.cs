@@ -89,8 +89,7 @@ namespace CaoProvGoogleCloudIoTCore
             ThrowIf(!File.Exists(param.privateKeyFile), ErrorManager.ErrorCode.PrivateKeyFileNotExist);
             bool mqtt = param.protocol == CloudIoTCoreDefine.PROTOCOL_CODE_MQTT;
             ThrowIf(!mqtt && param.protocol != CloudIoTCoreDefine.PROTOCOL_CODE_HTTP, ErrorManager.ErrorCode.ProtocolIncorrect);
-            ThrowIf(param.encryptionAlgorithm != CloudIoTCoreDefine.JWT_ENCRYPTION_CODE_RS256 && param.encryptionAlgorithm != CloudIoTCoreDefine.JWT_ENCRYPTION_CODE_ES256,
-                ErrorManager.ErrorCode.EncryptionAlgorithmIncorrect);
+            CloudIoTCoreCtrlBase.GetEncryptionAlgorithm(param.encryptionAlgorithm);
             if (mqtt)
             {
                 ThrowIf(string.IsNullOrEmpty(param.caCertificates), ErrorManager.ErrorCode.CaCertNull);

@@ -126,7 +126,7 @@ namespace CaoProvGoogleCloudIoTCore
         /// <summary> 
         /// 暗号化アルゴリズム取得
         /// </summary>
-        public string GetEncryptionAlgorithm(string encryptionAlgorithmCode)
+        public static string GetEncryptionAlgorithm(string encryptionAlgorithmCode)
         {
             // Maps option code "1" to RS256 and "2" to ES256; anything else, including null,
             // raises EncryptionAlgorithmIncorrect.
