@@ -43,13 +43,12 @@ namespace CaoProvGoogleCloudIoTCore
                 }
             }
 
-            // The parent is cast to the controller type, so this variable can only be created
-            // under a CaoManagedProvController; any other parent throws InvalidCastException
-            // before the name checks run.
-            _provCtrl = (CaoManagedProvController)parent;
+            // Only a controller parent has a transport; under a task, robot, extension or file
+            // _provCtrl stays null and no message type is stored.
+            _provCtrl = parent as CaoManagedProvController;
             // The message type is stored on the shared transport settings, so the last variable
             // created decides the type used by every later publish through this controller.
-            _provCtrl._cloudIoTCoreController.SetVariableOption(messageType);
+            _provCtrl?._cloudIoTCoreController.SetVariableOption(messageType);
 
             //バリアブル名により分ける
             if (Name.StartsWith("@")) //@から始まる時はシステム?

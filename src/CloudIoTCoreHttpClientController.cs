@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Text;
 using System.Net;
+using System.IO;
 using SeasideResearch.LibCurlNet;
 using Newtonsoft.Json;
 
@@ -18,6 +19,14 @@ namespace CaoProvGoogleCloudIoTCore
         /// by StopRecieveMessage.
         /// </summary>
         private bool _recieveFlag;
+        /// <summary>
+        /// Marks the polling loop started last; an older loop that sees another mark here ends.
+        /// </summary>
+        private object _recieveLoop;
+        /// <summary>
+        /// Gathers the chunks of one configuration response for WriteOnMessage.
+        /// </summary>
+        private readonly MemoryStream _recieveBody = new MemoryStream();
         public CloudIoTCoreHttpClientController(CloudIoTCoreController cloudIoTCoreController, CloudIoTCoreDefine.CONNECT_PARAM param) :base(cloudIoTCoreController, param)
         {
             // EventDisable is a string; Convert.ToBoolean throws FormatException on anything other
@@ -86,8 +95,9 @@ namespace CaoProvGoogleCloudIoTCore
                 // Polling starts only for a literal "false", compared case-insensitively.
                 if (string.Equals(this._connectParam.EventDisable, "false", StringComparison.OrdinalIgnoreCase))
                 {
-                    // The returned task is not awaited, so Connect returns while the polling loop
-                    // keeps running.
+                    // The flag is set again here, as Disconnect cleared it. The returned task is not
+                    // awaited, so Connect returns while the polling loop keeps running.
+                    this._recieveFlag = true;
                     this.StartRecieveMessage();
                 }
             }
@@ -214,10 +224,14 @@ namespace CaoProvGoogleCloudIoTCore
                         Curl.GlobalInit((int)CURLinitFlag.CURL_GLOBAL_ALL);
                         this.PublishMessage(value);
                     }
+                    else if (e is CloudIoTCoreException)
+                    {
+                        // A failed request keeps its HTTP status code.
+                        throw;
+                    }
                     else
                     {
-                        // Every other failure, including HTTP errors, is reported with this single
-                        // code.
+                        // Every other failure is reported with this single code.
                         throw new CloudIoTCoreException(CloudIoTCoreDefine.EXCEPTION_RECIEVE_NOT_ALLOWED, "");
                     }
                 }
@@ -232,8 +246,7 @@ namespace CaoProvGoogleCloudIoTCore
         }
 
         /// <summary>
-        /// Calls the polling loop without awaiting it; only exceptions thrown before its first
-        /// await reach the caller.
+        /// Calls the polling loop without awaiting it.
         /// </summary>
         private void StartRecieveMessage()
         {
@@ -254,11 +267,18 @@ namespace CaoProvGoogleCloudIoTCore
 
         private async Task RecieveMessageSync()
         {
-            // Polls at least once per loop while the flag is set; the delay is taken after each
-            // check.
-            while (this._recieveFlag)
+            // Polls at least once per loop while the flag is set and no newer loop has started; the
+            // delay is taken after each check, and a failed check is tried again after it.
+            object loop = this._recieveLoop = new object();
+            while (this._recieveFlag && loop == this._recieveLoop)
             {
-                this.CheckMessage();
+                try
+                {
+                    this.CheckMessage();
+                }
+                catch (CloudIoTCoreException)
+                {
+                }
                 // The interval setting is multiplied by the two factors from CloudIoTCoreDefine to
                 // give milliseconds.
                 await Task.Delay(int.Parse(this._connectParam.messageRecieveInterval) * CloudIoTCoreDefine.MSEC_TO_SEC * CloudIoTCoreDefine.SEC_TO_MIN);
@@ -271,13 +291,28 @@ namespace CaoProvGoogleCloudIoTCore
         /// </summary>
         public int WriteOnMessage(byte[] buf, int size, int nmemb, object extraData)
         {
-            // The whole buffer is decoded without using size and nmemb, so a body delivered in
-            // several chunks is parsed chunk by chunk.
-            string str = System.Text.Encoding.UTF8.GetString(buf);
+            // A body may come in several chunks; they are gathered until they make whole JSON.
+            this._recieveBody.Write(buf, 0, size * nmemb);
+            string str = System.Text.Encoding.UTF8.GetString(this._recieveBody.ToArray());
 
             var asyoureade = new { binaryData = "" };
+            string binaryData;
+            try
+            {
+                binaryData = JsonConvert.DeserializeAnonymousType(str, asyoureade)?.binaryData;
+            }
+            catch (JsonException)
+            {
+                return size * nmemb;
+            }
+            // An error body, or a config with no data, carries no binaryData and is not passed on.
+            this._recieveBody.SetLength(0);
+            if (binaryData == null)
+            {
+                return size * nmemb;
+            }
             // binaryData holds Base64 text, which is decoded to bytes and then read as UTF-8.
-            byte[] binary = Convert.FromBase64String(JsonConvert.DeserializeAnonymousType(str, asyoureade).binaryData);
+            byte[] binary = Convert.FromBase64String(binaryData);
             UTF8Encoding ue8 = new UTF8Encoding();
             string recieveString = ue8.GetString(binary);
 
@@ -328,6 +363,7 @@ namespace CaoProvGoogleCloudIoTCore
                     Easy.WriteFunction wf = new Easy.WriteFunction(WriteOnMessage);
                     easy.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, wf);
 
+                    this._recieveBody.SetLength(0);
                     easy.Perform();
                     easy.GetInfo(CURLINFO.CURLINFO_RESPONSE_CODE, ref http_code);
                 }
@@ -337,7 +373,7 @@ namespace CaoProvGoogleCloudIoTCore
                 if(e.Message == CloudIoTCoreDefine.CURL_NOT_INITIALIZED)
                 {
                     Curl.GlobalInit((int)CURLinitFlag.CURL_GLOBAL_ALL);
-                    // After reinitialising libcurl, polling restarts as a new loop.
+                    // After reinitialising libcurl, polling restarts as a new loop, and this one ends.
                     this.StartRecieveMessage();
                 }
                 else

@@ -71,11 +71,12 @@ namespace CaoProvGoogleCloudIoTCore
         }
 
         /// <summary>
-        /// Blocks until the publish completes.
+        /// Blocks until the publish completes; a failure reaches the caller as the exception thrown
+        /// inside, not wrapped in an AggregateException.
         /// </summary>
         public override void PublishMessage(Object objValue)
         {
-            SendMessageSync(this._mqttClient, this._connectParam.deviceId, this._connectParam.messageType, objValue.ToString()).Wait();
+            SendMessageSync(this._mqttClient, this._connectParam.deviceId, this._connectParam.messageType, objValue.ToString()).GetAwaiter().GetResult();
         }
 
         public static MqttClient GetClient(String projectId, String cloudRegion,
@@ -173,12 +174,14 @@ namespace CaoProvGoogleCloudIoTCore
 
                 await Task.Run(() =>
                 {
-                    // Published with the retain flag set.
-                    return client.Publish(dataTopic, Encoding.UTF8.GetBytes(data), GetQosLevel(this._connectParam.qos), true);
+                    // Published with the retain flag set, through the client that a reconnect above
+                    // may have put in place of the one passed in.
+                    return this._mqttClient.Publish(dataTopic, Encoding.UTF8.GetBytes(data), GetQosLevel(this._connectParam.qos), true);
                 });
             }
-            catch (Exception)
+            catch (Exception e) when (!(e is CloudIoTCoreException))
             {
+                // The codes thrown above pass as they are; any other failure gets this one.
                 throw new CloudIoTCoreException(CloudIoTCoreDefine.EXCEPTION_FAIL,"");
             }
         }

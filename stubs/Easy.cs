@@ -124,12 +124,19 @@ namespace SeasideResearch.LibCurlNet
             using (response)
             {
                 _responseCode = (int)response.StatusCode;
-                MemoryStream received = new MemoryStream();
-                response.GetResponseStream().CopyTo(received);
-                byte[] data = received.ToArray();
-                if (_writeFunction != null && data.Length > 0 && _writeFunction(data, 1, data.Length, null) != data.Length)
+                // As libcurl does, the body goes to the write function in chunks as it is read,
+                // at most CURL_MAX_WRITE_SIZE (16 KB) each.
+                Stream received = response.GetResponseStream();
+                byte[] buffer = new byte[16384];
+                int read;
+                while ((read = received.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    return CURLcode.CURLE_WRITE_ERROR;
+                    byte[] data = new byte[read];
+                    Array.Copy(buffer, data, read);
+                    if (_writeFunction != null && _writeFunction(data, 1, read, null) != read)
+                    {
+                        return CURLcode.CURLE_WRITE_ERROR;
+                    }
                 }
             }
             return CURLcode.CURLE_OK;

@@ -13,12 +13,8 @@ namespace CaoProvGoogleCloudIoTCore.Tests
         public void ConnectsReceivesTheConfigAndPublishes()
         {
             string device = "h" + Guid.NewGuid().ToString("N");
-            using (WebClient cloud = new WebClient())
-            {
-                // The cloud side sets the device's config, which raises its version to 2.
-                cloud.UploadString(Bridges.HttpBaseUrl + "/projects/p1/locations/r1/registries/g1/devices/" + device + ":modifyCloudToDeviceConfig",
-                    "{\"binaryData\": \"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("speed=3")) + "\"}");
-            }
+            // The cloud side sets the device's config, which raises its version to 2.
+            SetConfig(device, "speed=3");
             using (CaoManagedProvController controller = new CaoManagedProvController())
             {
                 BlockingCollection<string> messages = Bridges.Messages(controller);
@@ -30,6 +26,23 @@ namespace CaoProvGoogleCloudIoTCore.Tests
                 string text = "hello " + device;
                 controller.AddVariable("Value", "messageType=1").Value = text;
                 Assert.Contains("event from " + device + ": " + text, File.ReadAllText(Bridges.Key("http-bridge.log")));
+
+                // Connected again, the controller polls again, and a config longer than one chunk comes whole.
+                string config = new string('x', 40000);
+                SetConfig(device, config);
+                controller._cloudIoTCoreController.Disconnect();
+                controller._cloudIoTCoreController.Connect();
+                Assert.True(messages.TryTake(out message, 10000));
+                Assert.Equal("3  " + config, message);
+            }
+        }
+
+        private static void SetConfig(string device, string config)
+        {
+            using (WebClient cloud = new WebClient())
+            {
+                cloud.UploadString(Bridges.HttpBaseUrl + "/projects/p1/locations/r1/registries/g1/devices/" + device + ":modifyCloudToDeviceConfig",
+                    "{\"binaryData\": \"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(config)) + "\"}");
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using ORiN2.ManagedCaoProvBase;
 using Xunit;
 
 namespace CaoProvGoogleCloudIoTCore.Tests
@@ -25,6 +27,26 @@ namespace CaoProvGoogleCloudIoTCore.Tests
                 string message;
                 Assert.True(messages.TryTake(out message, 10000));
                 Assert.Equal("1 /devices/" + device + "/commands/x reboot", message);
+            }
+        }
+
+        [Fact]
+        public void ReconnectsForASendAfterTheTokenAgedOut()
+        {
+            string device = "m" + Guid.NewGuid().ToString("N");
+            string key = Path.GetTempFileName();
+            File.Copy(Bridges.Key("rsa_private.pem"), key, true);
+            using (CaoManagedProvController controller = new CaoManagedProvController())
+            {
+                // With jwtExpire=0 the token is out of date at every send.
+                controller.Initialize("c", Bridges.Mqtt(device).Replace(Bridges.Key("rsa_private.pem"), key) + ",jwtExpire=0");
+                CaoManagedProvVariableBase variable = controller.AddVariable("Value", "");
+                variable.Value = "again";
+                Assert.Equal("/devices/" + device + "/events again", Bridges.Mosquitto("mosquitto_sub", "-t /devices/" + device + "/events -C 1 -W 10 -v"));
+
+                // A reconnect that fails, here for want of the key, is reported as the provider's error.
+                File.Delete(key);
+                Bridges.Refused(() => variable.Value = "lost");
             }
         }
 
