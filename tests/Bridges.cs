@@ -31,9 +31,9 @@ namespace CaoProvGoogleCloudIoTCore.Tests
             return "protocol=" + protocol + ",projectId=p1,cloudRegion=r1,registryId=g1,deviceId=" + deviceId + ",privateKeyFile=" + Key(privateKeyFile);
         }
 
-        internal static string Mqtt(string deviceId, string ca = "ca.crt")
+        internal static string Mqtt(string deviceId, string ca = "ca.crt", string privateKeyFile = "rsa_private.pem")
         {
-            return Device("1", deviceId, "rsa_private.pem") + ",caCertificates=" + Key(ca) + ",mqttBridgeHostname=localhost,mqttBridgePort=8883";
+            return Device("1", deviceId, privateKeyFile) + ",caCertificates=" + Key(ca) + ",mqttBridgeHostname=localhost,mqttBridgePort=8883";
         }
 
         internal static string Http(string deviceId, string privateKeyFile = "rsa_private.pem")

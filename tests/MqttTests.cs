@@ -39,7 +39,7 @@ namespace CaoProvGoogleCloudIoTCore.Tests
             using (CaoManagedProvController controller = new CaoManagedProvController())
             {
                 // With jwtExpire=0 the token is out of date at every send.
-                controller.Initialize("c", Bridges.Mqtt(device).Replace(Bridges.Key("rsa_private.pem"), key) + ",jwtExpire=0");
+                controller.Initialize("c", Bridges.Mqtt(device, "ca.crt", key) + ",jwtExpire=0");
                 CaoManagedProvVariableBase variable = controller.AddVariable("Value", "");
                 variable.Value = "again";
                 Assert.Equal("/devices/" + device + "/events again", Bridges.Mosquitto("mosquitto_sub", "-t /devices/" + device + "/events -C 1 -W 10 -v"));
