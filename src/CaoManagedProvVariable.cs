@@ -39,7 +39,7 @@ namespace CaoProvGoogleCloudIoTCore
                 if (!(messageType == CloudIoTCoreDefine.MESSAGE_TYPE_CODE_EVENT || messageType == CloudIoTCoreDefine.MESSAGE_TYPE_CODE_STATE))
                 {
                     // プロパティ値が不正
-                    throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.MessageTypeIncorrect);
+                    throw new CloudIoTCoreException(ErrorManager.ErrorCode.MessageTypeIncorrect);
                 }
             }
 

@@ -69,7 +69,7 @@ namespace CaoProvGoogleCloudIoTCore
             }
             catch (Exception)
             {
-                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.FailedToCreateJWT);
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.FailedToCreateJWT);
             }
             try
             {
@@ -83,7 +83,7 @@ namespace CaoProvGoogleCloudIoTCore
             bool rsa = algorithm == CloudIoTCoreDefine.JWT_ENCRYPTION_RS256;
             if (rsa ? !(privateKey is RsaPrivateCrtKeyParameters) : !(privateKey is ECPrivateKeyParameters))
             {
-                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.PrivateKeyFileIllegal);
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.PrivateKeyFileIllegal);
             }
 
             try
@@ -114,7 +114,7 @@ namespace CaoProvGoogleCloudIoTCore
             }
             catch (Exception)
             {
-                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.FailedToCreateJWT);
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.FailedToCreateJWT);
             }
         }
 
@@ -140,7 +140,7 @@ namespace CaoProvGoogleCloudIoTCore
             }
             else
             {
-                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.EncryptionAlgorithmIncorrect); ;
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.EncryptionAlgorithmIncorrect);
             }
         }
 
@@ -161,7 +161,7 @@ namespace CaoProvGoogleCloudIoTCore
             }
             else
             {
-                throw new CloudIoTCoreException((int)ErrorManager.ErrorCode.MessageTypeIncorrect);
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.MessageTypeIncorrect);
             }
         }
     }
