@@ -128,7 +128,7 @@ namespace CaoProvGoogleCloudIoTCore
             // The handler is added again on each call, so the same client would raise duplicate
             // callbacks.
             _mqttClient.MqttMsgPublishReceived += new MqttClient.MqttMsgPublishEventHandler(RecieveMqttMessage);
-            byte[] qosLevels = { 1, 0, 0 };
+            byte[] qosLevels = { CloudIoTCoreDefine.MQTT_QOS_LEVEL_1, CloudIoTCoreDefine.MQTT_QOS_LEVEL_0, CloudIoTCoreDefine.MQTT_QOS_LEVEL_0 };
             client.Subscribe(topics, qosLevels);
         }
 
@@ -169,7 +169,7 @@ namespace CaoProvGoogleCloudIoTCore
                 else
                 {
                     // A message type that is neither event nor state is rejected.
-                    throw new CloudIoTCoreException(-2146435055, "");
+                    throw new CloudIoTCoreException(ErrorManager.ErrorCode.MessageTypeIncorrect, "");
                 }
 
                 await Task.Run(() =>
@@ -210,7 +210,7 @@ namespace CaoProvGoogleCloudIoTCore
             }
             else
             {
-                throw new CloudIoTCoreException(-2146435059, "");
+                throw new CloudIoTCoreException(ErrorManager.ErrorCode.QoSIncorrect, "");
             }
 
         }
