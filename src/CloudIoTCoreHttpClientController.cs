@@ -293,13 +293,13 @@ namespace CaoProvGoogleCloudIoTCore
         {
             // A body may come in several chunks; they are gathered until they make whole JSON.
             this._recieveBody.Write(buf, 0, size * nmemb);
-            string str = System.Text.Encoding.UTF8.GetString(this._recieveBody.ToArray());
+            string str = Encoding.UTF8.GetString(this._recieveBody.ToArray());
 
-            var asyoureade = new { binaryData = "" };
+            var binaryDataTemplate = new { binaryData = "" };
             string binaryData;
             try
             {
-                binaryData = JsonConvert.DeserializeAnonymousType(str, asyoureade)?.binaryData;
+                binaryData = JsonConvert.DeserializeAnonymousType(str, binaryDataTemplate)?.binaryData;
             }
             catch (JsonException)
             {
@@ -313,11 +313,10 @@ namespace CaoProvGoogleCloudIoTCore
             }
             // binaryData holds Base64 text, which is decoded to bytes and then read as UTF-8.
             byte[] binary = Convert.FromBase64String(binaryData);
-            UTF8Encoding ue8 = new UTF8Encoding();
-            string recieveString = ue8.GetString(binary);
+            string recieveString = Encoding.UTF8.GetString(binary);
 
-            var asyoureade2 = new { version = "" };
-            var datas = JsonConvert.DeserializeAnonymousType(str, asyoureade2);
+            var versionTemplate = new { version = "" };
+            var datas = JsonConvert.DeserializeAnonymousType(str, versionTemplate);
             // version is parsed as an int; a missing or non-numeric value throws.
             this._cloudIoTCoreController.ReceiveMessage(int.Parse(datas.version), "", DateTime.Now, recieveString);
 
