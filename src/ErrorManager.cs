@@ -12,7 +12,7 @@ namespace CaoProvGoogleCloudIoTCore
         /// The optional text is only used for HttpConnectionFailed, where it carries the HTTP
         /// status code as a string.
         /// </summary>
-        internal CloudIoTCoreException(int hresult, string test = "") : base(ErrorManager.ErrorCodeToMessage(hresult, test))
+        internal CloudIoTCoreException(int hresult, string errorOptionMessage = "") : base(ErrorManager.ErrorCodeToMessage(hresult, errorOptionMessage))
         {
             this.HResult = hresult;
         }
