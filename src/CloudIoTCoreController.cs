@@ -23,13 +23,11 @@ namespace CaoProvGoogleCloudIoTCore
             //接続のパラメータ:プロトコル設定
             if (connectParams.protocol == CloudIoTCoreDefine.PROTOCOL_CODE_MQTT)
             {
-                CloudIoTCoreMqttClientController clientController = new CloudIoTCoreMqttClientController(this, connectParams);
-                _clsAccessBase = clientController;
+                _clsAccessBase = new CloudIoTCoreMqttClientController(this, connectParams);
             }
             else if (connectParams.protocol == CloudIoTCoreDefine.PROTOCOL_CODE_HTTP)
             {
-                CloudIoTCoreHttpClientController httpController = new CloudIoTCoreHttpClientController(this, connectParams);
-                _clsAccessBase = httpController;
+                _clsAccessBase = new CloudIoTCoreHttpClientController(this, connectParams);
             }
             else
             {

@@ -95,10 +95,9 @@ namespace CaoProvGoogleCloudIoTCore
 
         private static X509Certificate GetX509FromCa(String caCert)
         {
-            string certFile = caCert;
             byte[] file;
 
-            using (FileStream openStream = File.OpenRead(certFile))
+            using (FileStream openStream = File.OpenRead(caCert))
             {
                 file = new byte[openStream.Length];
                 openStream.Read(file, 0, file.Length);
